@@ -7,12 +7,16 @@ namespace IBM.Data.DB2
 	/// <summary>
 	/// Constants used by the DB2 Utilites
 	/// </summary>
-	class DB2NMPCFGConstants
+	partial class DB2NMPCFGConstants
 	{
 		// constants
 		internal const string PROVIDER_NAME = "IBM.Data.DB2";
 		internal const string PROVIDER_IFX_NAME = "IBM.Data.Informix";
 		internal const string PROVIDER_KEY = "7c307b91aa13d208";
+		/// <summary>
+		/// Empty culture means the provider assemblies are culture-neutral, which makes this part
+		/// of the strong name alongside PROVIDER_KEY.
+		/// </summary>
 		internal const string PROVIDER_CULTURE = "";
 		/// <summary>
 		/// The FW10, FW11 and FW20 suffixes pair each provider version with a framework build.
