@@ -1146,10 +1146,10 @@ private void RemoveProviderFromMachineConfig(
     string provSpecificIdentityName_Informix = string.Empty;
     
     // In "all" or migrate-only mode the DB2 specific name stays empty, and the Informix name
-    // becomes "IBM.Data.Informix.9", which is later matched as a prefix so that any 9.x specific
-    // Informix entry is caught.
+    // becomes "IBM.Data.Informix.", which is later matched as a prefix so that any specific
+    // Informix entry is caught, whatever its level.
     if (_bUninstallAll == true || _bOnlyMigrateIDS == true) {
-        provSpecificIdentityName_Informix= BuildProviderSpecificIdentityName("IBM.Data.Informix","9");
+        provSpecificIdentityName_Informix= BuildProviderSpecificIdentityName("IBM.Data.Informix","");
     }else {
         provSpecificIdentityName   = BuildProviderSpecificIdentityName("IBM.Data.DB2",provLevel);
         provSpecificIdentityName_Informix   = BuildProviderSpecificIdentityName("IBM.Data.Informix",provLevel);
@@ -1701,7 +1701,7 @@ private void RemoveAllProviderFactorySupport(XmlElement dbProviderFactoriesElem)
                             dbProviderFactoriesElem.RemoveChild(childNodes[i]);
                             break;
                         }
-                        else if (invariant.StartsWith("IBM.Data.Informix".ToLower() + ".9")) {
+                        else if (invariant.StartsWith("IBM.Data.Informix".ToLower() + ".")) {
                             bWorkPerformed = true;
                             Log("Removing DbProviderFactory for " + invariant + temp);
                             dbProviderFactoriesElem.RemoveChild(childNodes[i]);
