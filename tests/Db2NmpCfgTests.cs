@@ -179,12 +179,15 @@ public class Db2NmpCfgTests
     }
 
     [Fact]
-    public void Register_UpdatesExistingEntriesInPlace()
+    public void Register_UpdatesExistingEntriesInPlace_AndStopsOnABrokenFile()
     {
         const string existing = """
             <configuration>
               <runtime>
                 <assemblyBinding xmlns="urn:schemas-microsoft-com:asm.v1" appliesTo="v2.0.50727">
+                  <dependentAssembly>
+                    <assemblyIdentity name="Other.Assembly" publicKeyToken="0123456789abcdef" culture="" />
+                  </dependentAssembly>
                   <dependentAssembly>
                     <assemblyIdentity name="IBM.Data.DB2" publicKeyToken="7c307b91aa13d208" culture="" />
                     <bindingRedirect oldVersion="9.0.0.1" newVersion="9.0.0.2" />
@@ -203,9 +206,15 @@ public class Db2NmpCfgTests
 
         Assert.Single(FakeMachine.Named(m.MachineConfig, "assemblyBinding"));
         Assert.Single(FakeMachine.Named(m.MachineConfig, "system.data"));
-        Assert.Equal(new[] { "IBM.Data.DB2", "IBM.Data.DB2." + Level, "IBM.Data.Informix", "IBM.Data.Informix." + Level }, m.Identities());
+        Assert.Equal(new[] { "Other.Assembly", "IBM.Data.DB2", "IBM.Data.DB2." + Level, "IBM.Data.Informix", "IBM.Data.Informix." + Level }, m.Identities());
         Assert.Equal(new[] { "bindingRedirect 9.0.0.1 9.0.0.2" }, m.Entry("IBM.Data.DB2"));
         Assert.Equal(new[] { "codeBase 11.5.7000.2 " + SpecificDll(m, "IBM.Data.DB2") }, m.Entry("IBM.Data.DB2." + Level));
         Assert.Equal(3, m.Factories().Length);
+
+        File.WriteAllText(m.MachineConfig, "<configuration><runtime>");
+        var broken = m.Run("-level", Level, "-db2path", m.Db2Path);
+        Assert.Equal(-3, broken.Code);
+        Assert.Contains("EXIT_UNABLE_TO_LOAD_MACHINE_CONFIG", broken.Output);
+        Assert.Equal("<configuration><runtime>", File.ReadAllText(m.MachineConfig));
     }
 }
