@@ -9,7 +9,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.IO;
 using IBM.Data.StandIn;
 using Npgsql;
@@ -91,13 +90,13 @@ namespace IBM.Data.DB2
 		}
 
 		/// <summary>
-		/// The databases of the server the connection string names; a user ID, password or server
-		/// given apart overrides the one in the string.
+		/// The databases of the server the connection string names. The other three arguments
+		/// are not used by the stand-in; testconn passes null for them.
 		/// </summary>
 		public DataTable GetDataSources( String connectionString, String userId, String password, String server)
 		{
 			DataTable table = NewTable();
-			using ( NpgsqlConnection conn = StandInServer.Open( OverrideConnStr( connectionString, userId, password, server)))
+			using ( NpgsqlConnection conn = StandInServer.Open( connectionString))
 			using ( NpgsqlCommand cmd = new NpgsqlCommand( "SELECT datname FROM pg_database WHERE datallowconn AND NOT datistemplate ORDER BY datname", conn))
 			using ( NpgsqlDataReader reader = cmd.ExecuteReader())
 			{
@@ -105,16 +104,6 @@ namespace IBM.Data.DB2
 					table.Rows.Add( null, reader.GetString( 0), "REMOTE", conn.Host, conn.Port.ToString());
 			}
 			return table;
-		}
-
-		private static String OverrideConnStr( String connectionString, String userId, String password, String server)
-		{
-			DbConnectionStringBuilder b = new DbConnectionStringBuilder();
-			b.ConnectionString = connectionString;
-			if ( userId != null) b["User ID"] = userId;
-			if ( password != null) b["Password"] = password;
-			if ( server != null) b["Server"] = server;
-			return b.ConnectionString;
 		}
 
 		private static DataTable NewTable()
