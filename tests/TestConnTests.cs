@@ -34,8 +34,8 @@ public class TestConnTests
             Assert.Contains("Server type and version: IDS", run.Output);
             Assert.Contains("   SELECT * FROM systables\n", run.Output);
             Assert.Contains("Step 4: Calling GetSchema", run.Output);
+            Assert.Equal(option == "-ids", run.Output.Contains("Capability bits:"));
         }
-        Assert.Contains("Capability bits:", StandIn.TestConn("-ids", "-maxstep", "1", StandIn.ConnStr(ids)).Output);
     }
 
     [Fact]
