@@ -82,6 +82,19 @@ public class DiscoveryTests
     }
 
     [Fact]
+    public void Bind_WithOnlyADatabaseAndABindFile_BindsAsTheEnvironmentsUser()
+    {
+        var db = StandIn.Database("tc_localbind", "DB2/LINUXX8664", bind: false);
+        var bind = StandIn.TestConnWith(new Dictionary<string, string> { ["PGUSER"] = "db2inst1", ["PGPASSWORD"] = "db2inst1" },
+            "-bind", db, "@db2ubind.lst");
+        Assert.Equal(1, bind.Code);
+
+        var after = StandIn.TestConn(StandIn.ConnStr(db));
+        Assert.Equal(0, after.Code);
+        Assert.Contains("Test passed.", after.Output);
+    }
+
+    [Fact]
     public void Bind_WithAWrongArgumentCount_PrintsItsUsage()
     {
         var run = StandIn.TestConn("-bind", "sample", "@db2ubind.lst", "localhost");

@@ -42,7 +42,9 @@ namespace IBM.Data.DB2
 		/// <summary>
 		/// Binds a .bnd file, or each one a list file names ("@file", names separated by '+'), as a
 		/// package named after the file in the NULLID collection of the database. Without a host
-		/// the database is reached on localhost.
+		/// the database is reached on localhost at the default port as a local connection, whose
+		/// user and password Npgsql takes from PGUSER and PGPASSWORD in the environment; they
+		/// stand in for the logged-on user.
 		/// </summary>
 		public static void InternalOperation16( String dbName, String bndFile, String host, String port, String uid, String pwd)
 		{
