@@ -56,9 +56,13 @@ public class Db2NmpCfgTests
     }
 
     [Fact]
-    public void Unregister_RemovesOneLevel_ThenAll()
+    public void Unregister_RemovesOneLevel_ThenAll_AndLeavesOtherRuntimeSettings()
     {
-        using var m = new FakeMachine();
+        using var m = new FakeMachine("""
+            <configuration><runtime><gcServer enabled="true" />
+              <assemblyBinding xmlns="urn:schemas-microsoft-com:asm.v1"><probing privatePath="bin" /><!-- kept --></assemblyBinding>
+            </runtime></configuration>
+            """);
         m.Run("-level", "10.5.0", "-db2path", m.Db2Path);
         m.Run("-level", Level, "-db2path", m.Db2Path);
 
@@ -71,6 +75,9 @@ public class Db2NmpCfgTests
         Assert.Equal(0, m.Run("-unregister", "-level", "all").Code);
         Assert.Empty(m.Identities());
         Assert.Empty(m.Factories());
+        Assert.Single(FakeMachine.Named(m.MachineConfig, "gcServer"));
+        Assert.Single(FakeMachine.Named(m.MachineConfig, "probing"));
+        Assert.Contains("<!-- kept -->", File.ReadAllText(m.MachineConfig));
     }
 
     [Fact]
@@ -158,6 +165,11 @@ public class Db2NmpCfgTests
             Assert.Empty(FakeMachine.Named(config, "Extension"));
             Assert.Empty(FakeMachine.Named(policy, "CodeGroup"));
         }
+
+        File.WriteAllText(files[2].Config, "<Configuration><Extensions /></Configuration>");
+        var failed = m.Run("-reportserver_register");
+        Assert.NotEqual(0, failed.Code);
+        Assert.Contains("[EXIT_UNKNOWN_ERROR]", failed.Output);
     }
 
     [Fact]

@@ -146,6 +146,7 @@ private void Run(string[] rgArgs)
                 ProcessReportServer(_DB2Path, _FPLevel, _bRegisterReportServer);
             } catch (Exception e) {
                 Log("Report Server Exception" + e.Message);
+                ProgramExit(EXITRC.EXIT_UNKNOWN_ERROR);
             }
             return;
         }
@@ -286,6 +287,7 @@ private void DisplayDirectory(string dir)
             if (subkey != null)
             {
                 string ntInstallRoot = RegistryGetValue(subkey,"InstallRoot");
+                subkey.Close();
 
                 DirectoryInfo nt = new DirectoryInfo(ntInstallRoot);
                 if (nt.Exists)
@@ -313,6 +315,7 @@ private void DisplayDirectory(string dir)
             if (subkey != null)
             {
                 Log("Registry says Framework v1.1 is installed");
+                subkey.Close();
                 string fw11Conf = this._FWInstallRoot
                     + "v1.1.4322"
                     + System.IO.Path.DirectorySeparatorChar
@@ -337,6 +340,7 @@ private void DisplayDirectory(string dir)
             if (subkey != null)
             {
                 Log("Registry says Framework v2.0 is installed");
+                subkey.Close();
                 string fw20Conf = this._FWInstallRoot
                     + "v2.0.50727"
                     + System.IO.Path.DirectorySeparatorChar
@@ -648,7 +652,7 @@ private void AddProviderToMachineConfig(
             if (childEle.LocalName.Trim().ToLower() == "assemblybinding") {
                 string xmlns = GetAttributeNonCaseSensitive(childEle,"xmlns");
                 string appliesTo = GetAttributeNonCaseSensitive(childEle,"appliesTo");
-                appliesTo.Trim().ToLower();
+                appliesTo = appliesTo.Trim().ToLower();
                 Log("Found assemblyBinding xmlns=" + xmlns + " appliesTo=" + appliesTo);
                 // An assemblyBinding with no appliesTo, or one aimed at v2.0, counts as the
                 // current runtime's block; finding one stops a second block being created further
@@ -1174,7 +1178,8 @@ private void RemoveProviderFromMachineConfig(
                 // generic and specific; otherwise only the exact specific name is removed.
                 if (_bOnlyMigrateIDS == false
                     && ((_bUninstallAll == true && dependentAssemblyName.StartsWith("IBM.Data.DB2".ToLower()) == true)
-                        || String.Compare(dependentAssemblyName,provSpecificIdentityName,true)==0)) 
+                        || (provSpecificIdentityName != string.Empty
+                            && String.Compare(dependentAssemblyName,provSpecificIdentityName,true)==0))) 
                 {
                     bFoundOurEntry = true;
                     Log(" Removing dependentAssemblyNode for " + dependentAssemblyName);
@@ -1197,7 +1202,7 @@ private void RemoveProviderFromMachineConfig(
                         for (int j=0; j<depNodes.Count; ++j) {
                             XmlNode nodeBinding = depNodes[j] as XmlNode;
                             XmlElement eleBinding = nodeBinding as XmlElement;
-                            if (eleBinding.LocalName.Trim().ToLower() =="bindingredirect") {
+                            if (eleBinding != null && eleBinding.LocalName.Trim().ToLower() =="bindingredirect") {
                                 v1 = GetAttributeNonCaseSensitive(eleBinding, "oldversion");
                                 v2 = GetAttributeNonCaseSensitive(eleBinding, "newversion");
                                 if ((v1 == "3.0.0.2" && v2 == "9.0.0.2") ||
@@ -1256,8 +1261,8 @@ private void RemoveProviderFromMachineConfig(
 
     // remove any bindingNodes that don't have child elements.
     string selectNodesStr = "/configuration/runtime";
-    // Any runtime child left with no children, such as an emptied assemblyBinding, is removed,
-    // again restarting after each removal.
+    // An assemblyBinding left with no children is removed, again restarting after each removal;
+    // other runtime children stay.
     XmlNode parentNode = configDoc.SelectSingleNode(selectNodesStr);
     if (parentNode != null) {
         XmlNodeList  bindingNodes = parentNode.ChildNodes;
@@ -1267,7 +1272,8 @@ private void RemoveProviderFromMachineConfig(
                 XmlNode bindingNode = bindingNodes[i];
 
                 Log("bindingNode " + i);
-                if (bindingNode.HasChildNodes == false) {
+                if (bindingNode.HasChildNodes == false
+                    && bindingNode.LocalName.Trim().ToLower() == "assemblybinding") {
                     bRemoved = true;
                     parentNode.RemoveChild(bindingNode);
                     Log("removed " + i);
@@ -1332,7 +1338,8 @@ private void RemoveAllProvidersFromMachineConfig(
                 XmlNode bindingNode = bindingNodes[i];
 
                 Log("bindingNode " + i);
-                if (bindingNode.HasChildNodes == false) {
+                if (bindingNode.HasChildNodes == false
+                    && bindingNode.LocalName.Trim().ToLower() == "assemblybinding") {
                     bRemoved = true;
                     parentNode.RemoveChild(bindingNode);
                     Log("removed " + i);
@@ -1737,6 +1744,7 @@ private void RemoveProviderFactorySupport(XmlElement dbProviderFactoriesElem,
                     Log("Found factory: ");
                     Log(childElement.OuterXml,true);
                     dbProviderFactoriesElem.RemoveChild(childElement);
+                    --i;
                     Log("Node removed.");
                 }
             }
@@ -2228,6 +2236,7 @@ private void ProcessArgs(string[] rgArgs)
             if (subkey != null)
             {        
                 string vs2005VersionPath = RegistryGetValue(subkey,"InstallDir");
+                subkey.Close();
                 string vs2005RSReportDesigner_config = vs2005VersionPath
                     + "PrivateAssemblies" 
                     + System.IO.Path.DirectorySeparatorChar
@@ -2282,6 +2291,7 @@ private void ProcessArgs(string[] rgArgs)
                 // Setup\SqlProgramDir gives the base folder. For example
                 // "<SqlProgramDir>\<instance>\Reporting Services\ReportServer".
                 fInstance =  RegistryGetValue(subkey, "MSSQLSERVER");
+                subkey.Close();
                 string fInstallPath = GetSqlServerInstallDir(fInstance);
                 if (fInstallPath == null || fInstallPath == string.Empty)
                 {
@@ -2343,6 +2353,7 @@ private void ProcessArgs(string[] rgArgs)
             if (subkey != null)
             {        
                 string vs2005VersionPath = RegistryGetValue(subkey,"InstallDir");
+                subkey.Close();
                 string vs2005RSReportDesigner_config = vs2005VersionPath
                     + "PrivateAssemblies" 
                     + System.IO.Path.DirectorySeparatorChar
@@ -2390,6 +2401,7 @@ private void ProcessArgs(string[] rgArgs)
             if (subkey != null)
             {        
                 string vs2005VersionPath = RegistryGetValue(subkey,"InstallDir");
+                subkey.Close();
                 string vs2005RSReportDesigner_config = vs2005VersionPath
                     + "PrivateAssemblies" 
                     + System.IO.Path.DirectorySeparatorChar
@@ -2742,6 +2754,7 @@ private void ProcessArgs(string[] rgArgs)
                 // An instance without a Setup key gives an empty string, and the caller then uses
                 // the default folder.
                 installDir = RegistryGetValue(subkey, "SqlProgramDir");
+                subkey.Close();
             }
             return installDir;
         }
