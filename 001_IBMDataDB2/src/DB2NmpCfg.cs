@@ -400,6 +400,7 @@ namespace IBM.Data.DB2
             {
                 //HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\.NetFramework
                 String installRoot = RegistryGetValue(key, "InstallRoot");                
+                key.Close();
 
                 // The install root is kept only when it names an existing directory; otherwise
                 // _FWInstallRoot stays empty and the config paths below are built from the folder
@@ -427,6 +428,7 @@ namespace IBM.Data.DB2
             if (key != null )
             {
                 Log("Registry says Framework v1.1 is installed");
+                key.Close();
 
                 config11 = _FWInstallRoot + "v1.1.4322" + Path.DirectorySeparatorChar + "CONFIG" + Path.DirectorySeparatorChar + "machine.config";
                 if ( File.Exists(config11) )
@@ -441,6 +443,7 @@ namespace IBM.Data.DB2
             if (key != null )
             {
                 Log("Registry says Framework v2.0 is installed");
+                key.Close();
 
                 config20 = _FWInstallRoot + "v2.0.50727" + Path.DirectorySeparatorChar + "CONFIG" + Path.DirectorySeparatorChar + "machine.config";
                 if ( File.Exists(config20) )
@@ -776,7 +779,7 @@ namespace IBM.Data.DB2
                         // binding without appliesTo is treated as the default binding.
                         String xmlns = GetAttributeNonCaseSensitive(xmlElem, "xmlns");
                         String appliesTo = GetAttributeNonCaseSensitive(xmlElem, "appliesTo");
-                        appliesTo.Trim().ToLower();
+                        appliesTo = appliesTo.Trim().ToLower();
 
                         Log("Found assemblyBinding xmlns=" + xmlns + " appliesTo=" + appliesTo );
                         // Classification: "v1.1..." is the 1.1 binding and "v2.0..." is the 2.0
@@ -1273,8 +1276,8 @@ namespace IBM.Data.DB2
         /// <summary>
         /// Undoes the add path for one level in the runtime section. It deletes the matching
         /// specific entries, strips the migration redirects from the generic IFX-named entry, drops
-        /// generic entries left with only their identity, and finally removes runtime children that
-        /// have no children left.
+        /// generic entries left with only their identity, and finally removes assemblyBinding elements
+        /// that have no children left.
         /// </summary>
         private void RemoveProviderFromMachineConfig(XmlDocument configDoc, string provLevel)
         {
@@ -1325,7 +1328,8 @@ namespace IBM.Data.DB2
                         //remove IBM.Data.DB2, since no longer used
                         if ( !_bOnlyMigrateIDS )
                             if ( ( _bUninstallAll && assemblyIdentityName.StartsWith("IBM.Data.DB2".ToLower() ) ||
-                                    String.Compare(assemblyIdentityName, provSpecificIdentityName11DB2, true) == 0 ))
+                                    ( provSpecificIdentityName11DB2 != String.Empty &&
+                                      String.Compare(assemblyIdentityName, provSpecificIdentityName11DB2, true) == 0 ) ))
                             {
                                 restart = true;
                                 Log(" Removing dependentAssemblyNode for " + assemblyIdentityName);
@@ -1411,7 +1415,7 @@ namespace IBM.Data.DB2
                     {
                         XmlNode bindingNode = nlb[ii];
                         Log("bindingNode " + ii); 
-                        if ( ! bindingNode.HasChildNodes )
+                        if ( ! bindingNode.HasChildNodes && bindingNode.LocalName.Trim().ToLower() == "assemblybinding" )
                         {
                             restart = true;
                             runTimeNode.RemoveChild( bindingNode );
@@ -1428,8 +1432,8 @@ namespace IBM.Data.DB2
 
         /// <summary>
         /// Removes every dependentAssembly whose identity starts with the DB2-named generic name,
-        /// in all bindings, then sweeps away runtime children left without children. It uses the
-        /// same restart loops over live lists as RemoveProviderFromMachineConfig.
+        /// in all bindings, then sweeps away assemblyBinding elements left without children. It uses
+        /// the same restart loops over live lists as RemoveProviderFromMachineConfig.
         /// </summary>
         private void RemoveAllProvidersFromMachineConfig(XmlDocument configDoc)
         {
@@ -1483,7 +1487,7 @@ namespace IBM.Data.DB2
                     {
                         XmlNode bindingNode = nlb[ii];
                         Log("bindingNode " + ii); 
-                        if ( ! bindingNode.HasChildNodes )
+                        if ( ! bindingNode.HasChildNodes && bindingNode.LocalName.Trim().ToLower() == "assemblybinding" )
                         {
                             restart = true;
                             runTimeNode.RemoveChild( bindingNode );
@@ -1951,6 +1955,7 @@ namespace IBM.Data.DB2
                             Log("Found factory: ");
                             Log(provider.OuterXml, true);
                             dbProviderFactoriesElem.RemoveChild(providers[i]);                      
+                            i--;
                             Log("Node removed.");
                         }
                     }
