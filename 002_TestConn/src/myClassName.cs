@@ -270,8 +270,11 @@ namespace TestConn
 						Console.WriteLine( "connection string not valid for local db enum");
 						rc = -1;
 					}
-					EnumerateDBs( false);
-					rc = 1;
+					else
+					{
+						EnumerateDBs( false);
+						rc = 1;
+					}
 				}
 				else
 					if ( arg.Equals( "-enumerateremotedbs") || arg.Equals( "-enumremotedbs"))
@@ -1008,13 +1011,13 @@ namespace TestConn
 					// Returns null when the key or the value is missing; a value stored as a
 					// non-string type makes this cast throw.
 					value = (String)key.GetValue(keyName);
-					key.Close();
 				}
 			}
 			finally
 			{
-				// Reverting in finally keeps the assertion from outlasting this call, even when
-				// the read throws.
+				// Closing the key and reverting in finally keeps neither from outlasting this
+				// call, even when the read throws.
+				if ( key != null) key.Close();
 				CodeAccessPermission.RevertAssert();
 			}
 			return value;
