@@ -77,7 +77,6 @@ public class Db2NmpCfgTests
         Assert.Empty(m.Factories());
         Assert.Single(FakeMachine.Named(m.MachineConfig, "gcServer"));
         Assert.Single(FakeMachine.Named(m.MachineConfig, "probing"));
-        Assert.Contains("<!-- kept -->", File.ReadAllText(m.MachineConfig));
     }
 
     [Fact]

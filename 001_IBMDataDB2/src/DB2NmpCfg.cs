@@ -1276,8 +1276,8 @@ namespace IBM.Data.DB2
         /// <summary>
         /// Undoes the add path for one level in the runtime section. It deletes the matching
         /// specific entries, strips the migration redirects from the generic IFX-named entry, drops
-        /// generic entries left with only their identity, and finally removes assemblyBinding elements
-        /// that have no children left.
+        /// generic entries left with only their identity, and finally removes assemblyBinding
+        /// elements that have no children left.
         /// </summary>
         private void RemoveProviderFromMachineConfig(XmlDocument configDoc, string provLevel)
         {
@@ -1432,8 +1432,8 @@ namespace IBM.Data.DB2
 
         /// <summary>
         /// Removes every dependentAssembly whose identity starts with the DB2-named generic name,
-        /// in all bindings, then sweeps away assemblyBinding elements left without children. It uses
-        /// the same restart loops over live lists as RemoveProviderFromMachineConfig.
+        /// in all bindings, then sweeps away assemblyBinding elements left without children. It
+        /// uses the same restart loops over live lists as RemoveProviderFromMachineConfig.
         /// </summary>
         private void RemoveAllProvidersFromMachineConfig(XmlDocument configDoc)
         {
