@@ -18,18 +18,18 @@ namespace IBM.Data.DB2
 
 
     // constants used by all generation code
-    internal static string [] FW_SUFFIXES = new string[3];
+    internal static string [] FW_SUFFIXES = new string [(int)FrameWorks.NumFWs];
 
     // constants used by all assembly generation code
-    internal static string [] FW_NETF_DIRS = new string[3];
-    internal static string [] SPEC_VERSIONS = new string [3];	// NMPF version with framework suffix
-    internal static string [] FW_FULL_PATHS = new string [3];	// installation path for provider assemblies
-    internal static string [] FW_FULL_SPEC_PATHS = new string [3];	// installation path for specific assemblies
+    internal static string [] FW_NETF_DIRS = new string [(int)FrameWorks.NumFWs];
+    internal static string [] SPEC_VERSIONS = new string [(int)FrameWorks.NumFWs];	// NMPF version with framework suffix
+    internal static string [] FW_FULL_PATHS = new string [(int)FrameWorks.NumFWs];	// installation path for provider assemblies
+    internal static string [] FW_FULL_SPEC_PATHS = new string [(int)FrameWorks.NumFWs];	// installation path for specific assemblies
 
     // constants used by specific assembly generation code
     internal static string DB2_SPEC_NAME;
     internal static string IFX_SPEC_NAME;
-    internal static string [] FW_FULL_SPEC_CODEPATHS = new string [3];
+    internal static string [] FW_FULL_SPEC_CODEPATHS = new string [(int)FrameWorks.NumFWs];
 
     /// <summary>
     /// Fills every static table, so it must run before any generator reads them. Index 0, 1 and 2
@@ -53,7 +53,7 @@ namespace IBM.Data.DB2
 
       // Worked example: with provLevel "11.5.7000" and db2Path "C:\DB2", index 2 gives spec
       // version "11.5.7000.4" and provider path "C:\DB2\bin\netf40\".
-      for (i = 0; i < 3; i++)
+      for (i = 0; i < (int)FrameWorks.NumFWs; i++)
       {
         SPEC_VERSIONS[i] = provLevel + "." + FW_SUFFIXES[i];
         // The path always ends in a separator, so callers append a file name directly.

@@ -68,7 +68,7 @@ namespace IBM.Data.DB2
             catch ( Exception e )
             {
                 Console.WriteLine(e);
-                System.Environment.Exit(-9999);
+                System.Environment.Exit((int)EXITRC.EXIT_UNKNOWN_ERROR);
             }
         }
 
