@@ -76,9 +76,9 @@ static void Main(string[] rgArgs)
     } 
     catch(Exception e) {
         Console.WriteLine(e);
-        // Any exception that escapes Run ends the process with -9999, separate from the EXITRC
-        // codes that ProgramExit reports.
-        Environment.Exit(-9999);
+        // Any exception that escapes Run ends the process with EXIT_UNKNOWN_ERROR, without the
+        // report that ProgramExit prints.
+        Environment.Exit((int)EXITRC.EXIT_UNKNOWN_ERROR);
     }
 }
 
@@ -1200,7 +1200,7 @@ private void RemoveProviderFromMachineConfig(
                     while (true) {
                         bool bDepNodeRemoved = false;
                         for (int j=0; j<depNodes.Count; ++j) {
-                            XmlNode nodeBinding = depNodes[j] as XmlNode;
+                            XmlNode nodeBinding = depNodes[j];
                             XmlElement eleBinding = nodeBinding as XmlElement;
                             if (eleBinding != null && eleBinding.LocalName.Trim().ToLower() =="bindingredirect") {
                                 v1 = GetAttributeNonCaseSensitive(eleBinding, "oldversion");
@@ -1692,7 +1692,7 @@ private void RemoveAllProviderFactorySupport(XmlElement dbProviderFactoriesElem)
                 if (childElement.LocalName.Trim().ToLower() == "add") 
                 {
                     string invariant = GetAttributeNonCaseSensitive(childElement,"invariant");
-                    string temp = GetAttributeNonCaseSensitive(childElement,"type");
+                    string typeStr = GetAttributeNonCaseSensitive(childElement,"type");
                     if (invariant != null) {
                         invariant = invariant.Trim().ToLower();
                         if (invariant.StartsWith("IBM.Data.DB2".ToLower()) == true) {
@@ -1702,15 +1702,15 @@ private void RemoveAllProviderFactorySupport(XmlElement dbProviderFactoriesElem)
                             break;
                         }
                         else if (invariant == "IBM.Data.Informix".ToLower() 
-                            && temp.IndexOf("Version=9.0.0.2") != -1) {
+                            && typeStr.IndexOf("Version=9.0.0.2") != -1) {
                             bWorkPerformed = true;
-                            Log("Removing DbProviderFactory for " + invariant + temp);
+                            Log("Removing DbProviderFactory for " + invariant + typeStr);
                             dbProviderFactoriesElem.RemoveChild(childNodes[i]);
                             break;
                         }
                         else if (invariant.StartsWith("IBM.Data.Informix".ToLower() + ".")) {
                             bWorkPerformed = true;
-                            Log("Removing DbProviderFactory for " + invariant + temp);
+                            Log("Removing DbProviderFactory for " + invariant + typeStr);
                             dbProviderFactoriesElem.RemoveChild(childNodes[i]);
                             break;
                         }
@@ -2220,14 +2220,13 @@ private void ProcessArgs(string[] rgArgs)
     }
 } // ProcessArgs
 
-        private void ProcessReportServer(string _DB2Path, string _FPLevel, bool _bRegisterReportServer)
+        private void ProcessReportServer(string db2Path, string provLevel, bool bRegister)
         {
             ProcessRSClientConfigFile();
             ProcessRSServerConfigFile();
         }
         private void PopulateVS2005RSClientConfigPath()
         {
-            string ntInstallRoot = string.Empty;
             string vs2005Path = @"SOFTWARE\Microsoft\VisualStudio\8.0";
             RegistryKey retkey = Registry.LocalMachine;
 
@@ -2299,12 +2298,12 @@ private void ProcessArgs(string[] rgArgs)
                     // used.
                     fInstallPath = GetSqlServerInstallDir();
                 }
-                string directory = fInstallPath + @Path.DirectorySeparatorChar + fInstance + @Path.DirectorySeparatorChar + reportServerInstallRoot;
+                string directory = fInstallPath + Path.DirectorySeparatorChar + fInstance + Path.DirectorySeparatorChar + reportServerInstallRoot;
                 DirectoryInfo d = new DirectoryInfo(directory);
                 if (d.Exists)
                 {
-                    string _rsreportserver_config = directory + @Path.DirectorySeparatorChar + "rsreportserver.config";
-                    string _rssrvpolicy_config = directory + @Path.DirectorySeparatorChar + "rssrvpolicy.config";
+                    string _rsreportserver_config = directory + Path.DirectorySeparatorChar + "rsreportserver.config";
+                    string _rssrvpolicy_config = directory + Path.DirectorySeparatorChar + "rssrvpolicy.config";
                     if (System.IO.File.Exists(_rsreportserver_config))
                     {
                         pReportServerConfig = _rsreportserver_config;
@@ -2345,7 +2344,6 @@ private void ProcessArgs(string[] rgArgs)
             // pPreviewPolicyConfigFile - Path for Report Design RSPreviewPolicy.config
             pPreviewPolicyConfigFile = string.Empty;
             string vs2005Path = pVisualStudioVersion;
-            string ntInstallRoot = string.Empty;
             RegistryKey retkey = Registry.LocalMachine;
 
             RegistryKey subkey = null;
@@ -2392,7 +2390,6 @@ private void ProcessArgs(string[] rgArgs)
         }
         private void PopulateVS2008RSClientConfigPath()
         {
-            string ntInstallRoot = string.Empty;
             string vs2005Path = @"SOFTWARE\Microsoft\VisualStudio\9.0";
             RegistryKey retkey = Registry.LocalMachine;
 
@@ -2504,7 +2501,7 @@ private void ProcessArgs(string[] rgArgs)
             string xpathExtension = "//Configuration//Data//Extension";
             string xpathDataElement = "//Configuration//Data";
             XmlNodeList extensionNodes = elemRoot.SelectNodes(xpathExtension);
-            XmlElement elemRuntime = (XmlElement)elemRoot.SelectSingleNode(xpathDataElement);
+            XmlElement elemParent = (XmlElement)elemRoot.SelectSingleNode(xpathDataElement);
             bool rsExtensionRemoved = false;
 
             for (int i = 0; i < extensionNodes.Count; i++)
@@ -2520,7 +2517,7 @@ private void ProcessArgs(string[] rgArgs)
                         // The file is saved after each section that changed.
                         if (name.Trim() == "IBM")
                         {
-                            elemRuntime.RemoveChild(extensionChildEle);
+                            elemParent.RemoveChild(extensionChildEle);
                             rsExtensionRemoved = true;
                         }
                     }
@@ -2534,7 +2531,7 @@ private void ProcessArgs(string[] rgArgs)
             xpathExtension = "//Configuration//Designer//Extension";
             xpathDataElement = "//Configuration//Designer";
             extensionNodes = elemRoot.SelectNodes(xpathExtension);
-            elemRuntime = (XmlElement)elemRoot.SelectSingleNode(xpathDataElement);
+            elemParent = (XmlElement)elemRoot.SelectSingleNode(xpathDataElement);
             rsExtensionRemoved = false;
 
             for (int i = 0; i < extensionNodes.Count; i++)
@@ -2547,7 +2544,7 @@ private void ProcessArgs(string[] rgArgs)
                     {
                         if (name.Trim() == "IBM")
                         {
-                            elemRuntime.RemoveChild(extensionChildEle);
+                            elemParent.RemoveChild(extensionChildEle);
                             rsExtensionRemoved = true;
                         }
                     }
@@ -2571,7 +2568,7 @@ private void ProcessArgs(string[] rgArgs)
             string xpathPolicyCodeGroup = "//configuration//mscorlib//security//policy//PolicyLevel//CodeGroup";
             string xpathPolicyLevel = "//configuration//mscorlib//security//policy//PolicyLevel";
             XmlNodeList extensionNodes = elemRoot.SelectNodes(xpathPolicyCodeGroup);
-            XmlElement elemRuntime = (XmlElement)elemRoot.SelectSingleNode(xpathPolicyLevel);
+            XmlElement elemParent = (XmlElement)elemRoot.SelectSingleNode(xpathPolicyLevel);
             bool rsExtensionRemoved = false;
 
             for (int i = 0; i < extensionNodes.Count; i++)
@@ -2585,7 +2582,7 @@ private void ProcessArgs(string[] rgArgs)
                         // Removes the code group named exactly "IBM.Data.DB2".
                         if (name.Trim() == "IBM.Data.DB2")
                         {
-                            elemRuntime.RemoveChild(extensionChildEle);
+                            elemParent.RemoveChild(extensionChildEle);
                             rsExtensionRemoved = true;
                         }
                     }
@@ -2614,7 +2611,6 @@ private void ProcessArgs(string[] rgArgs)
             string extensionName = "IBM".Trim();
             string extensionType = "IBM.Data.DB2.DB2Connection, IBM.Data.DB2, Version=9.0.0.2, Culture=neutral, PublicKeyToken=7c307b91aa13d208".Trim();
             bool rsExtensionAdded = false;
-            XmlElement extensionElement = configDoc.CreateElement("Data");
             XmlElement extensionChild = configDoc.CreateElement("Extension");
             extensionChild.SetAttribute("Name", extensionName);
             extensionChild.SetAttribute("Type", extensionType);
@@ -2648,7 +2644,6 @@ private void ProcessArgs(string[] rgArgs)
             extensionName = "IBM".Trim();
             extensionType = "Microsoft.ReportingServices.QueryDesigners.VDTQueryDesigner,Microsoft.ReportingServices.QueryDesigners".Trim();
             rsExtensionAdded = false;
-            extensionElement = configDoc.CreateElement("Designer");
             extensionChild = configDoc.CreateElement("Extension");
             extensionChild.SetAttribute("Name", extensionName);
             extensionChild.SetAttribute("Type", extensionType);
@@ -2691,7 +2686,6 @@ private void ProcessArgs(string[] rgArgs)
             string xpathPolicyLevel = "//configuration//mscorlib//security//policy//PolicyLevel";
             XmlNodeList codePolicyNodes = configDoc.SelectNodes(xpathplicyCodeGroup);
             XmlNodeList policyNode = configDoc.SelectNodes(xpathPolicyLevel);
-            XmlElement codeElement = configDoc.CreateElement("PolicyLevel");
             XmlElement codeChild = configDoc.CreateElement("CodeGroup");
             codeChild.SetAttribute("class", "UnionCodeGroup");
             codeChild.SetAttribute("version", "1");
@@ -2734,9 +2728,7 @@ private void ProcessArgs(string[] rgArgs)
         }
         private string GetSqlServerInstallDir()
         {
-            string instanceName = string.Empty;
-            instanceName = @"C:\Program Files\Microsoft SQL Server";
-            return instanceName;
+            return @"C:\Program Files\Microsoft SQL Server";
         }
 
         /// <summary>
