@@ -87,7 +87,6 @@ namespace TestConn
 			// neither verdict), any other value failed.
 			int rc = 0;
 			bool bArgsOk = true;
-			Exception exc;
 
 			try
 			{
@@ -96,9 +95,8 @@ namespace TestConn
 				// RunSteps entirely.
 				if ( rc != 0) bArgsOk = false;
 			}
-			catch (Exception e1)
+			catch (Exception exc)
 			{
-				exc = e1;
 				Console.WriteLine( exc.ToString());
 				rc = -1;
 			}
@@ -116,9 +114,8 @@ namespace TestConn
 					{
 						rc = RunSteps();
 					}
-					catch (Exception e2)
+					catch (Exception exc)
 					{
-						exc = e2;
 						Console.WriteLine( exc.ToString());
 						rc = -1;
 					}
@@ -152,7 +149,7 @@ namespace TestConn
 
 			dtEnd = DateTime.Now;
 			span = dtEnd.Subtract( dtBegin);
-			Console.WriteLine( Convert.ToString( "        Elapsed: " + span.TotalSeconds));
+			Console.WriteLine( "        Elapsed: " + span.TotalSeconds);
 
 			// if we are stopping at a certain step, bail
 			if ( ( maxStep > 0) && ( stepNum > maxStep)) return rc;
@@ -162,7 +159,7 @@ namespace TestConn
 			if ( rc != 0) return rc;
 			dtEnd = DateTime.Now;
 			span = dtEnd.Subtract( dtBegin);
-			Console.WriteLine( Convert.ToString( "        Elapsed: " + span.TotalSeconds));
+			Console.WriteLine( "        Elapsed: " + span.TotalSeconds);
 			// if we are stopping at a certain step, bail
 			if ( ( maxStep > 0) && ( stepNum > maxStep)) return rc;
 
@@ -171,7 +168,7 @@ namespace TestConn
 			if ( rc != 0) return rc;
 			dtEnd = DateTime.Now;
 			span = dtEnd.Subtract( dtBegin);
-			Console.WriteLine( Convert.ToString( "        Elapsed: " + span.TotalSeconds));
+			Console.WriteLine( "        Elapsed: " + span.TotalSeconds);
 			// if we are stopping at a certain step, bail
 			if ( ( maxStep > 0) && ( stepNum > maxStep)) return rc;
 
@@ -184,7 +181,7 @@ namespace TestConn
 				if ( rc != 0) return rc;
 				dtEnd = DateTime.Now;
 				span = dtEnd.Subtract( dtBegin);
-				Console.WriteLine( Convert.ToString( "        Elapsed: " + span.TotalSeconds));
+				Console.WriteLine( "        Elapsed: " + span.TotalSeconds);
 				// if we are stopping at a certain step, bail
 				if ( ( maxStep > 0) && ( stepNum > maxStep)) return rc;
 			}
@@ -202,7 +199,7 @@ namespace TestConn
 				if ( rc != 0) return rc;
 				dtEnd = DateTime.Now;
 				span = dtEnd.Subtract( dtBegin);
-				Console.WriteLine( Convert.ToString( "        Elapsed: " + span.TotalSeconds));
+				Console.WriteLine( "        Elapsed: " + span.TotalSeconds);
 			}
 			// Reached only when bASP is set and the arguments did not already end the run.
 			if ( bASP == true)
@@ -237,10 +234,10 @@ namespace TestConn
 		{
 			int rc = 0;
 			String arg;
-			String szPort;
+			String szDBName;
 			String szBndFile;
 			String szHost;
-			String szPort1;
+			String szPort;
 			String szUID;
 			String szPWD;
 			// With no arguments at all, rc is -1 and the loop below never runs.
@@ -350,10 +347,9 @@ namespace TestConn
 				else
 					if ( arg.Equals( "-maxstep"))
 				{
-					szPort = args[argsIdx + 1];
 					// Int32.Parse throws on text that is not a number, and Main's catch then
 					// prints it.
-					maxStep = Int32.Parse( szPort);
+					maxStep = Int32.Parse( args[argsIdx + 1]);
 					Console.WriteLine( "max step " + maxStep);
 					argsIdx++;
 				}
@@ -370,18 +366,16 @@ namespace TestConn
 					}
 					else
 					{
-						// The first value after -bind is the database name from the usage text,
-						// held here in szPort.
-						szPort = args[argsIdx + 1];
+						szDBName = args[argsIdx + 1];
 						szBndFile = args[argsIdx + 2];
 						szHost = null;
-						szPort1 = null;
+						szPort = null;
 						szUID = null;
 						szPWD = null;
 						if ( 3 < args.Length)
 						{
 							szHost = args[argsIdx + 3];
-							szPort1 = args[argsIdx + 4];
+							szPort = args[argsIdx + 4];
 							szUID = args[argsIdx + 5];
 							szPWD = args[argsIdx + 6];
 							// Together with the += 2 below, the seven-argument form moves argsIdx
@@ -391,10 +385,10 @@ namespace TestConn
 						argsIdx = argsIdx + 2;
 						try
 						{
-							DB2ConnPool.InternalOperation16( szPort,
+							DB2ConnPool.InternalOperation16( szDBName,
 													szBndFile,
 													szHost,
-													szPort1,
+													szPort,
 													szUID,
 													szPWD);
 							// A successful bind returns 1, so Main prints neither passed nor
@@ -529,10 +523,9 @@ namespace TestConn
 						ifxconn.InternalOperation1();
 						Console.WriteLine( "\t   IDS.NET from DbFactory is Common IDS.NET");
 					}
-					catch ( Exception e)
+					catch ( Exception)
 					{
 						Console.WriteLine( "\t   IDS.NET from DbFactory does not appear to be COmmon IDS.NET");
-						string str = e.ToString();
 					}
 				}
 				else
